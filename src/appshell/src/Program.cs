@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -12,11 +13,22 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
+        // The EXE and the WinForms control library both ask for the Core library; load each
+        // embedded assembly once, or the two copies' types don't match.
+        var loaded = new Dictionary<string, Assembly>();
         AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
         {
             var name = new AssemblyName(e.Name).Name + ".dll";
-            var data = Config.Resource(name);
-            return data == null ? null : Assembly.Load(data);
+            lock (loaded)
+            {
+                Assembly assembly;
+                if (!loaded.TryGetValue(name, out assembly))
+                {
+                    var data = Config.Resource(name);
+                    loaded[name] = assembly = data == null ? null : Assembly.Load(data);
+                }
+                return assembly;
+            }
         };
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
