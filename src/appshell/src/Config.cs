@@ -38,7 +38,7 @@ internal static class Config
                 if (i >= 0)
                 {
                     string u = s.Substring(i + 6).Split('\n', '\r', '\0')[0].Trim();
-                    if ((u.StartsWith("http://") || u.StartsWith("https://")))
+                    if (u.StartsWith("http://") || u.StartsWith("https://"))
                         return u.TrimEnd('/');
                 }
             }
