@@ -47,13 +47,13 @@ internal class AppForm : Form
         {
             // Extract the bundled WebView2 loader (rewriting it if the size differs)
             // and tell WebView2 to load it from there.
-            var runtimeLoader = Path.Combine(profileRoot, "runtime");
-            Directory.CreateDirectory(runtimeLoader);
-            var loaderFile = Path.Combine(runtimeLoader, "WebView2Loader.dll");
+            var loaderFolder = Path.Combine(profileRoot, "runtime");
+            Directory.CreateDirectory(loaderFolder);
+            var loaderFile = Path.Combine(loaderFolder, "WebView2Loader.dll");
             var loaderBytes = Config.Resource("WebView2Loader.dll");
             if (!File.Exists(loaderFile) || new FileInfo(loaderFile).Length != loaderBytes.Length)
                 File.WriteAllBytes(loaderFile, loaderBytes);
-            CoreWebView2Environment.SetLoaderDllFolderPath(runtimeLoader);
+            CoreWebView2Environment.SetLoaderDllFolderPath(loaderFolder);
 
             string shared = Path.Combine(profileRoot, Config.Profile);
             var env = await CoreWebView2Environment.CreateAsync(null, shared, null);
